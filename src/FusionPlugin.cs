@@ -43,6 +43,23 @@ namespace CyreZo
 		private bool isSimReady;
 		#endregion
 
+		#region Constructor
+		/// <summary>
+		/// Creates the plug-in for the device.
+		/// </summary>
+		/// <param name="device">Device.</param>
+		public FusionPlugin(HardwareDevice device) : base(device)
+		{
+			bugHandler = new BugsHandler.BugsHandler();
+			thrdFusion = new Thread(new ThreadStart(runFusionProcesses));
+			simState = new SIMStateTypes();
+			smsConfig = new SMSSettings();
+			curConInfo = new CurrentConnectionInfo();
+			rasCon = new CyreZo.RASConnection();
+			rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
+		}
+		#endregion
+
 		#region Thread Methods
 		/// <summary>
 		/// Run the fusion processes.
@@ -681,6 +698,7 @@ namespace CyreZo
 				{
 					modem.NetworkRegStatus(ATCommandType.Write, true);
 					modem.GPRSRegStatus(ATCommandType.Write, true);
+					Monitor.Exit(modem);
 				}
 			
 				// If the type is neither "0" nor "2", the existing curNetwork is kept unchanged.
@@ -820,7 +838,7 @@ namespace CyreZo
 				try
 				{
 					strCmd = "AT+COPS?";
-					lock(this)
+					if (Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
 						str = modem.Write(strCmd, 3000);
@@ -872,7 +890,7 @@ namespace CyreZo
 			{
 				try
 				{
-					lock(this)
+					if (Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
 						objInd = modem.NetworkRegStatus(ATCommandType.Read, true);
@@ -913,7 +931,7 @@ namespace CyreZo
 			{
 				try
 				{
-					lock(this)
+					if (Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
 						objInd = modem.GPRSRegStatus(ATCommandType.Read, true);
@@ -997,7 +1015,7 @@ namespace CyreZo
 			{
 				try
 				{
-					lock(this)
+					if (Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
 						objInd = modem.NetworkOperator(ATCommandType.Read, "");
@@ -1033,7 +1051,7 @@ namespace CyreZo
 			bool gotLock = false;
 			try
 			{
-				lock(this)
+				if (Monitor.TryEnter(modem, 5000) == true)
 				{
 					gotLock = true;
 					ss = modem.Rssi;
@@ -1442,9 +1460,8 @@ namespace CyreZo
 								if (device.DescriptiveName.Trim().Length == 0)
 									device.DescriptiveName = "Sony Ericsson";
 
-								// The IMEINo field is filled from the modem's IMSI property.
 								if (((PCCardModem)device).IMEINo.Trim().Length == 0)
-									((PCCardModem)device).IMEINo = modem.IMSI;
+									((PCCardModem)device).IMEINo = strSerialNo;
 							}
 						}
 						catch(Exception ex)
@@ -2148,12 +2165,12 @@ namespace CyreZo
 						}
 						else
 						{
-							// After a PUK entry every flag is set true. After a PIN entry
-							// PUKRequired and SIMBlocked are cleared.
+							// After a PUK entry, as after a PIN entry, PUKRequired and
+							// SIMBlocked are cleared.
 							simState.setStatus(SIMStateType.PINRequired, true);
 							simState.setStatus(SIMStateType.Ready, true);
-							simState.setStatus(SIMStateType.PUKRequired, true);
-							simState.setStatus(SIMStateType.SIMBlocked, true);
+							simState.setStatus(SIMStateType.PUKRequired, false);
+							simState.setStatus(SIMStateType.SIMBlocked, false);
 						}
 					}
 					else
@@ -2767,6 +2784,7 @@ namespace CyreZo
 					{	
 						gotLock = true;
 						modem.WriteEntry(newEntry);
+						success = true;
 					}
 				}
 				catch (Exception ex)
@@ -2778,9 +2796,6 @@ namespace CyreZo
 					if (gotLock == true)
 						Monitor.Exit(modem);
 				}
-
-				// Set whether or not the lock was obtained or the write threw.
-				success = true;
 			}
 			catch (Exception ex)
 			{
