@@ -244,46 +244,73 @@ namespace FusionHost
 			Console.WriteLine("event " + name + " " + networkType.ToString() + " " + values);
 		}
 
+		/// <summary>
+		/// Prints DeviceInitialized.
+		/// </summary>
 		private void onDeviceInitialized(NetworkType networkType, int code, string message)
 		{
 			print("DeviceInitialized", networkType, code.ToString() + " " + message);
 		}
 
+		/// <summary>
+		/// Prints NetworkSwitched.
+		/// </summary>
 		private void onNetworkSwitched(NetworkType networkType, int code, string message)
 		{
 			print("NetworkSwitched", networkType, code.ToString() + " " + message);
 		}
 
+		/// <summary>
+		/// Prints NetworkSelected.
+		/// </summary>
 		private void onNetworkSelected(NetworkType networkType, int code, string message)
 		{
 			print("NetworkSelected", networkType, code.ToString() + " " + message);
 		}
 
+		/// <summary>
+		/// Prints ConnectionStateChanged.
+		/// </summary>
 		private void onConnectionStateChanged(NetworkType networkType, int code, string message)
 		{
 			print("ConnectionStateChanged", networkType, code.ToString() + " " + message);
 		}
 
+		/// <summary>
+		/// Prints SIMSecurityEventOccurred.
+		/// </summary>
 		private void onSIMSecurityEventOccurred(NetworkType networkType, int code, string message)
 		{
 			print("SIMSecurityEventOccurred", networkType, code.ToString() + " " + message);
 		}
 
+		/// <summary>
+		/// Prints NetworkStateChanged.
+		/// </summary>
 		private void onNetworkStateChanged(NetworkType networkType, int code, string message, NetworkStateType state)
 		{
 			print("NetworkStateChanged", networkType, code.ToString() + " " + message + " " + state.ToString());
 		}
 
+		/// <summary>
+		/// Prints SignalStrengthChanged.
+		/// </summary>
 		private void onSignalStrengthChanged(NetworkType networkType, SignalStrengthType signalStrength)
 		{
 			print("SignalStrengthChanged", networkType, signalStrength.ToString());
 		}
 
+		/// <summary>
+		/// Prints TrafficOccurred.
+		/// </summary>
 		private void onTrafficOccurred(NetworkType networkType, int sentBytes, int receivedBytes)
 		{
 			print("TrafficOccurred", networkType, "sent " + sentBytes.ToString() + " received " + receivedBytes.ToString());
 		}
 
+		/// <summary>
+		/// Prints SMSArrived.
+		/// </summary>
 		private void onSMSArrived(NetworkType networkType, SMSInfo[] received)
 		{
 			print("SMSArrived", networkType, messages(received));
