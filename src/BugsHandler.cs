@@ -27,36 +27,28 @@ namespace BugsHandler
 		/// <param name="source">Source, which names the log file.</param>
 		public void Log(LogInfoLevel level, string message, string source)
 		{
-			writeLine(level.ToString(), message, source);
-		}
-
-		/// <summary>
-		/// Logs an exception.
-		/// </summary>
-		/// <param name="ex">Exception.</param>
-		/// <param name="source">Source, which names the log file.</param>
-		public void Log(Exception ex, string source)
-		{
-			writeLine("EXCEPTION", ex.ToString(), source);
-		}
-
-		/// <summary>
-		/// Appends one line to the source's log file.
-		/// </summary>
-		private void writeLine(string level, string text, string source)
-		{
 			lock(fileLock)
 			{
 				StreamWriter writer = File.AppendText(source + ".log");
 				try
 				{
-					writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + level + "\t" + text);
+					writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "\t" + level.ToString() + "\t" + message);
 				}
 				finally
 				{
 					writer.Close();
 				}
 			}
+		}
+
+		/// <summary>
+		/// Logs an exception, with its stack trace, as an error.
+		/// </summary>
+		/// <param name="ex">Exception.</param>
+		/// <param name="source">Source, which names the log file.</param>
+		public void Log(Exception ex, string source)
+		{
+			Log(LogInfoLevel.ERROR, ex.ToString().Replace(Environment.NewLine, " "), source);
 		}
 	}
 }
