@@ -165,19 +165,27 @@ namespace ATCommands
 			if (untilPrompt == true && text.IndexOf("> ") >= 0)
 				return ">";
 
+			bool echoed = false;
 			StringBuilder lines = new StringBuilder();
 			string[] parts = text.Split('\n');
 			// The last part has no line end yet.
 			for (int i = 0; i < parts.Length - 1; i++)
 			{
 				string line = parts[i].Trim();
-				if (line.Length == 0 || (i == 0 && line == echo))
-					continue;
-				if (line == "OK" || line == "ERROR" || line == "NO CARRIER" || line.StartsWith("+CME ERROR:") || line.StartsWith("+CMS ERROR:"))
-					return (lines.Length > 0) ? lines.ToString() : line;
-				if (lines.Length > 0)
-					lines.Append("\r\n");
-				lines.Append(line);
+				if (line == echo)
+				{
+					// What came before the echo is a late answer to an earlier command.
+					echoed = true;
+					lines.Length = 0;
+				}
+				else if (echoed == true && line.Length > 0)
+				{
+					if (line == "OK" || line == "ERROR" || line == "NO CARRIER" || line.StartsWith("+CME ERROR:") || line.StartsWith("+CMS ERROR:"))
+						return (lines.Length > 0) ? lines.ToString() : line;
+					if (lines.Length > 0)
+						lines.Append("\r\n");
+					lines.Append(line);
+				}
 			}
 			return null;
 		}

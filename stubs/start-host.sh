@@ -14,4 +14,9 @@ socat "pty,link=$port,raw,echo=0,min=0,time=1" EXEC:"mono stubs/ModemStandIn/bin
 modem=$!
 trap 'kill $modem 2>/dev/null' EXIT
 while [ ! -e "$port" ]; do sleep 0.1; done
+# Waits until the modem answers, as a started card would.
+exec 3<>"$port"
+printf 'AT\r' >&3
+for i in $(seq 300); do grep -q OK <&3 && break; done
+exec 3>&-
 MONO_IOMAP=all LD_LIBRARY_PATH="$out" mono "$out/FusionHost.exe" "$port"

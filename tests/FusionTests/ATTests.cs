@@ -22,6 +22,8 @@ namespace FusionTests
 			using (ATBasedModem modem = Open(standIn))
 			{
 				Assert.Equal("OK", modem.Write("AT"));
+				Assert.Equal("", modem.Write("AT+CGMI", 0));
+				// The late answer to the command that timed out is not taken for the next one's.
 				Assert.Equal("+CSQ: 20,99", modem.Write("AT+CSQ"));
 				Assert.Equal("ERROR", modem.Write("AT+CPBW=11,\"1\",129,\"x\""));
 				modem.ExtendedError = true;

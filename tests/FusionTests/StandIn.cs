@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ClientInterfaces;
@@ -38,6 +39,15 @@ namespace FusionTests
 			socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0,min=0,time=1 \"EXEC:" + modem + "\"") { UseShellExecute = false });
 			for (int i = 0; i < 200 && !File.Exists(Port); i++)
 				Thread.Sleep(50);
+			// Waits until the modem answers, as a started card would.
+			using (FileStream line = new FileStream(Port, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+			{
+				line.Write(new byte[] { (byte)'A', (byte)'T', 13 }, 0, 3);
+				byte[] buffer = new byte[256];
+				string answer = "";
+				for (DateTime end = DateTime.Now.AddSeconds(30); !answer.Contains("OK") && DateTime.Now < end;)
+					answer += Encoding.ASCII.GetString(buffer, 0, line.Read(buffer, 0, buffer.Length));
+			}
 		}
 
 		/// <summary>Sets key=value lines in the settings, replacing the file at once.</summary>
