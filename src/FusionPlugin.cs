@@ -145,6 +145,7 @@ namespace CyreZo
 													{
 														bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "UMTS Network found.", "CyreZo");
 														curState1[0] = curState2[0];
+														setCurrentNetwork();
 														((Gen3Network)curNetwork).Name = providerName;
 														((Gen3Network)curNetwork).MNC = "";
 														((Gen3Network)curNetwork).MCC = "";
@@ -195,6 +196,7 @@ namespace CyreZo
 														{
 															bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "No UMTS network, checking for GPRS and setting credentials.", "CyreZo");
 															curState1[1] = curState[2];
+															setCurrentNetwork();
 															((Gen25Network)curNetwork).Name = providerName;
 															((Gen25Network)curNetwork).MNC = "";
 															((Gen25Network)curNetwork).MCC = "";
@@ -265,6 +267,7 @@ namespace CyreZo
 															{
 																bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "No UMTS network, checking for GPRS and setting credentials.", "CyreZo");
 																curState1[1] = curState[2];
+																setCurrentNetwork();
 																((Gen25Network)curNetwork).Name = providerName;
 																((Gen25Network)curNetwork).MNC = "";
 																((Gen25Network)curNetwork).MCC = "";
@@ -2177,8 +2180,8 @@ namespace CyreZo
 					{
 						simState.setStatus(SIMStateType.PINRequired, true);
 						simState.setStatus(SIMStateType.Ready, false);
-						simState.setStatus(SIMStateType.PUKRequired, false);
-						simState.setStatus(SIMStateType.SIMBlocked, false);
+						simState.setStatus(SIMStateType.PUKRequired, isPUK);
+						simState.setStatus(SIMStateType.SIMBlocked, isPUK);
 					}
 			}
 			catch (Exception ex)

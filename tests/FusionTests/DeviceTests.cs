@@ -65,7 +65,7 @@ namespace FusionTests
 	public class NetworkTests
 	{
 		[Fact]
-		public void WatchesUMTSRegistrationUntilItIsLost()
+		public void WatchesUMTSRegistrationUntilItIsLostAndRegainedOnGPRS()
 		{
 			using (Card card = new Card())
 			{
@@ -77,6 +77,12 @@ namespace FusionTests
 				card.Modem.Change("creg=0");
 				card.WaitFor("NetworkStateChanged UMTS 10603 ", mark);
 				Assert.Equal(NetworkStateType.denied, card.Plugin.ActiveState);
+				mark = card.Events.Length;
+				card.Modem.Change("act=0", "creg=1");
+				card.WaitFor("NetworkSwitched GPRS 10803", mark);
+				card.WaitFor("NetworkStateChanged GPRS 10602 ", mark);
+				Assert.Equal(NetworkType.GPRS, card.Plugin.ActiveType);
+				Assert.Equal("Test Net One", ((Gen3Network)card.Plugin.Selected).Name);
 			}
 		}
 
@@ -150,23 +156,31 @@ namespace FusionTests
 				Assert.False(card.Plugin.EnterCredentials("0000", null));
 				Assert.True(card.Plugin.EnterCredentials("1234", null));
 				card.WaitFor("SIMSecurityEventOccurred GPRS 50206 ");
-				card.WaitFor("NetworkStateChanged GPRS 10602 ");
+				card.WaitFor("NetworkSwitched UMTS 10803");
+				card.WaitFor("NetworkStateChanged UMTS 10602 ");
+				Assert.Equal(NetworkType.UMTS, card.Plugin.ActiveType);
 				Assert.Equal("Test Net One", ((Gen3Network)card.Plugin.Selected).Name);
+				Assert.True(card.Plugin.Connect(ConnectionTests.UMTSProfile()));
 			}
 		}
 
 		[Fact]
-		public void ABlockedSIMTakesThePUKAndANewPIN()
+		public void ABlockedSIMRefusesAWrongPUKAndTakesTheRightOneWithANewPIN()
 		{
 			using (Card card = new Card("blocked=on"))
 			{
 				card.Plugin.OpenDevice();
 				card.WaitFor("SIMSecurityEventOccurred GPRS 50204 ");
 				Assert.True(card.Plugin.SIMStatus.getStatus(SIMStateType.PUKRequired));
+				Assert.False(card.Plugin.EnterCredentials("11111111", "5555"));
+				Assert.True(card.Plugin.SIMStatus.getStatus(SIMStateType.PUKRequired));
+				Assert.True(card.Plugin.SIMStatus.getStatus(SIMStateType.SIMBlocked));
 				Assert.True(card.Plugin.EnterCredentials("12345678", "4321"));
+				card.WaitFor("SIMSecurityEventOccurred GPRS 50206 ");
 				Assert.False(card.Plugin.SIMStatus.getStatus(SIMStateType.PUKRequired));
 				Assert.False(card.Plugin.SIMStatus.getStatus(SIMStateType.SIMBlocked));
 				Assert.True(card.Plugin.SIMStatus.getStatus(SIMStateType.Ready));
+				card.WaitFor("NetworkStateChanged UMTS 10602 ");
 			}
 		}
 

@@ -88,7 +88,7 @@ namespace FusionTests
 
 	public class ConnectionTests
 	{
-		static Gen3NetworkProfile UMTSProfile()
+		internal static Gen3NetworkProfile UMTSProfile()
 		{
 			Gen3NetworkProfile profile = new Gen3NetworkProfile();
 			profile.Name = "internet";
