@@ -498,8 +498,7 @@ namespace ModemStandIn
 					string[] message = (string[])messages[i];
 					if (m.Groups[1].Value == "4" || m.Groups[1].Value == message[0])
 					{
-						int length = message[1].Length / 2 - Convert.ToInt32(message[1].Substring(0, 2), 16) - 1;
-						list.Append(((list.Length > 0) ? "\r\n" : "") + "+CMGL: " + (i + 1).ToString() + "," + message[0] + ",," + length.ToString() + "\r\n" + message[1]);
+						list.Append(((list.Length > 0) ? "\r\n" : "") + "+CMGL: " + (i + 1).ToString() + "," + message[0] + ",," + lengthAfterCentre(message[1]).ToString() + "\r\n" + message[1]);
 						// A received message that was listed is read now.
 						if (message[0] == "0")
 							message[0] = "1";
@@ -522,7 +521,7 @@ namespace ModemStandIn
 			pendingSend = null;
 			if (pduMode == true)
 			{
-				if (Regex.IsMatch(body, "^([0-9A-Fa-f]{2})+$") == false || body.Length / 2 - Convert.ToInt32(body.Substring(0, 2), 16) - 1 != int.Parse(target))
+				if (Regex.IsMatch(body, "^([0-9A-Fa-f]{2})+$") == false || lengthAfterCentre(body) != int.Parse(target))
 					return (extendedErrors == true) ? "+CMS ERROR: 304" : "ERROR";
 			}
 			else if (target == get("number"))
@@ -578,6 +577,14 @@ namespace ModemStandIn
 				pdu.Append(part.Substring(1, 1) + part.Substring(0, 1));
 			pdu.Append(length.ToString("X2") + BitConverter.ToString(userData).Replace("-", ""));
 			messages.Add(new string[]{"0", pdu.ToString()});
+		}
+
+		/// <summary>
+		/// Gets the length of a PDU in octets, not counting its service centre part.
+		/// </summary>
+		private int lengthAfterCentre(string pdu)
+		{
+			return pdu.Length / 2 - Convert.ToInt32(pdu.Substring(0, 2), 16) - 1;
 		}
 
 		/// <summary>
