@@ -36,9 +36,16 @@ namespace FusionTests
 			File.Copy(Path.Combine(here, "modem.conf"), Settings);
 			Change(changes);
 			string modem = "mono " + Path.Combine(here, "ModemStandIn.exe") + " " + Settings;
-			socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0,min=0,time=1 \"EXEC:" + modem + "\"") { UseShellExecute = false });
-			for (int i = 0; i < 200 && !File.Exists(Port); i++)
-				Thread.Sleep(50);
+			// Now and then Mono's Process.Start leaves its forked child waiting, never running
+			// socat: such a start is killed and made again.
+			for (int attempt = 0; attempt < 3 && !File.Exists(Port); attempt++)
+			{
+				socat = Process.Start(new ProcessStartInfo("socat", "pty,link=" + Port + ",raw,echo=0,min=0,time=1 \"EXEC:" + modem + "\"") { UseShellExecute = false });
+				for (int i = 0; i < 100 && !File.Exists(Port); i++)
+					Thread.Sleep(50);
+				if (!File.Exists(Port))
+					socat.Kill();
+			}
 			// Waits until the modem answers, as a started card would.
 			using (FileStream line = new FileStream(Port, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
 			{
