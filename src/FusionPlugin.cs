@@ -56,7 +56,6 @@ namespace CyreZo
 			smsConfig = new SMSSettings();
 			curConInfo = new CurrentConnectionInfo();
 			rasCon = new CyreZo.RASConnection();
-			rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
 		}
 		#endregion
 
@@ -1124,7 +1123,7 @@ namespace CyreZo
 
 			try
 			{
-				// The event outlives a failed open and is created only once.
+				// The event outlives a failed open and is created again after each close.
 				if (shutdownDevice == null)
 					shutdownDevice = new ManualResetEvent(false);
 
@@ -1157,6 +1156,8 @@ namespace CyreZo
 					curNetwork.State = NetworkStateType.denied;
 
 					modem = new ATBasedModem();
+					// Attached on each full open, as CloseDevice detaches it.
+					rasCon.TrafficOccurred += new TrafficOccurredDelegate(onRASTrafficOccurred);
 
 					bugHandler.Log(BugsHandler.LogInfoLevel.DEBUGGING, "Port Used :=" + ((PCCardModem)device).Port, "CyreZo");
 					// The port name is prefixed with the Win32 device namespace so that ports
@@ -1349,6 +1350,10 @@ namespace CyreZo
 
 				if (shutdownDevice != null)
 					shutdownDevice.Close();
+				// A later OpenDevice makes a new event and starts a new thread, since a closed
+				// event cannot be waited on and an ended thread cannot be started again.
+				shutdownDevice = null;
+				thrdFusion = new Thread(new ThreadStart(runFusionProcesses));
 
 				// The traffic handler is detached before the connection is disposed so that no
 				// late traffic event reaches a closing plugin.
@@ -2499,7 +2504,8 @@ namespace CyreZo
 						
 						strRes = modem.Write("AT+CSCA?", 3000);
 						// "+CSCA:" and line breaks are removed, then the reply is split on commas.
-						// The second field is passed on to SendMessage.
+						// The second field is passed on to SendMessage. Without one nothing is
+						// sent, and PDU mode is still restored.
 						if (strRes.IndexOf("CSCA") >= 0)
 						{
 							strRes = strRes.Replace("\n","");
@@ -2508,7 +2514,8 @@ namespace CyreZo
 							strLn = System.Text.RegularExpressions.Regex.Split(strRes, ",");
 						}
 
-						result = modem.SendMessage(newMessage.PhoneNo, strLn[1], newMessage.Message);
+						if (strLn != null && strLn.Length > 1)
+							result = modem.SendMessage(newMessage.PhoneNo, strLn[1], newMessage.Message);
 
 						strCmdRes = "";
 						strCmdRes = modem.Write("AT+CMGF=0", 3000);

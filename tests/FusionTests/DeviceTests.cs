@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using ClientInterfaces;
 using CyreZo;
@@ -36,13 +38,20 @@ namespace FusionTests
 		}
 
 		[Fact]
-		public void CloseReportsTheDeviceRemoved()
+		public void CloseReportsTheDeviceRemovedAndAReopenWatchesAndCountsAgain()
 		{
 			using (Card card = new Card())
 			{
 				card.Plugin.OpenDevice();
 				Assert.True(card.Plugin.CloseDevice());
 				card.WaitFor("NetworkStateChanged UMTS 10603 Device Removed denied");
+				int mark = card.Events.Length;
+				Assert.True(card.Plugin.OpenDevice());
+				card.WaitFor("NetworkStateChanged UMTS 10602 ", mark);
+				Assert.True(card.Plugin.Connect(ConnectionTests.UMTSProfile()));
+				using (UdpClient udp = new UdpClient())
+					udp.Send(new byte[200], 200, new IPEndPoint(IPAddress.Loopback, 9));
+				card.WaitFor("TrafficOccurred UMTS [1-9]\\d* [1-9]", mark);
 			}
 		}
 
