@@ -911,7 +911,7 @@ namespace CyreZo
 				// result at denied.
 				if (objInd != null)
 					if (objInd is Gen3Network)
-						curState = ((Network)(Gen3Network)objInd).State;
+						curState = ((Gen3Network)objInd).State;
 			}
 			catch (Exception ex)
 			{
@@ -950,7 +950,7 @@ namespace CyreZo
 				}
 				if (objInd != null)
 					if (objInd is Gen3Network)
-						curState = ((Network)(Gen3Network)objInd).State;
+						curState = ((Gen3Network)objInd).State;
 			}
 			catch (Exception ex)
 			{
@@ -1482,9 +1482,9 @@ namespace CyreZo
 								Monitor.Exit(modem);
 						}
 
-						((HardwareDevice)(PCCardModem)device).Driver = strModelId;
-						((HardwareDevice)(PCCardModem)device).Manufacturer = strManufacturer;
-						((HardwareDevice)(PCCardModem)device).Firmware = strRevId;
+						device.Driver = strModelId;
+						device.Manufacturer = strManufacturer;
+						device.Firmware = strRevId;
 					}
 				}
 
