@@ -295,7 +295,6 @@ namespace CyreZo
 															(curState1[1] == NetworkStateType.denied || curState1[1] == NetworkStateType.notRegistered))
 														{
 															curState1[1] = curState[2];
-															curState1[1] = curState[2];
 
 															if (curNetwork.GetType() == typeof(Gen25Network))
 															{
@@ -834,16 +833,14 @@ namespace CyreZo
 			string str = "";
 
 			bool gotLock = false;
-			string strCmd = "";
 			try
 			{
 				try
 				{
-					strCmd = "AT+COPS?";
 					if (Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
-						str = modem.Write(strCmd, 3000);
+						str = modem.Write("AT+COPS?", 3000);
 						// A reply such as +COPS: 0,0,"Name",2 splits into 4 fields, and the
 						// fourth, "2", is returned. With any other field count the stripped reply
 						// text itself is returned.
@@ -965,7 +962,6 @@ namespace CyreZo
 		/// <returns>The umts reg state.</returns>
 		private NetworkStateType getUMTSRegState()
 		{
-			string objUmts = null;
 			NetworkStateType curState = NetworkStateType.denied;
 			bool gotLock = false;
 			try
@@ -977,9 +973,7 @@ namespace CyreZo
 					if ( Monitor.TryEnter(modem, 5000) == true)
 					{
 						gotLock = true;
-						objUmts = getNetworkType();
-
-						if (objUmts == "2")
+						if (getNetworkType() == "2")
 							curState = NetworkStateType.available;
 						else
 							curState = NetworkStateType.denied;
@@ -1079,18 +1073,15 @@ namespace CyreZo
 		/// <param name="headerCompression">If set to <c>true</c> header compression.</param>
 		private void setPDPContext(string apn, bool dataCompression, bool headerCompression)
 		{
-			object objBool;
 			bool gotLock = false;
 			try
 			{
+				// If the lock is not obtained within 5 seconds, the context is not written and
+				// the dial goes ahead with whatever context the modem already holds.
+				if ( Monitor.TryEnter(modem, 5000) == true)
 				{
-					// If the lock is not obtained within 5 seconds, the context is not written and
-					// the dial goes ahead with whatever context the modem already holds.
-					if ( Monitor.TryEnter(modem, 5000) == true)
-					{
-						gotLock = true;
-						objBool = modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression);
-					}
+					gotLock = true;
+					modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression);
 				}
 			}
 			catch (Exception ex)
@@ -1923,7 +1914,6 @@ namespace CyreZo
 				bool gotLock = false;
 				try
 				{
-					string str;
 					lock(this)
 					{
 						isCriticalActRunning = true;
@@ -1969,7 +1959,7 @@ namespace CyreZo
 								gotLock = true;
 								// Turning the radio on requests automatic operator selection, then
 								// waits 7 seconds for registration before returning.
-								str = modem.Write("AT+COPS=0,0", 4000);
+								modem.Write("AT+COPS=0,0", 4000);
 							}
 							Thread.Sleep(7000);
 						}
@@ -2329,7 +2319,6 @@ namespace CyreZo
 			}
 			set
 			{
-				SMSSettings newConfig = value;
 				bool gotLock = false;
 				try
 				{
@@ -2344,8 +2333,8 @@ namespace CyreZo
 						{
 							gotLock = true;
 							// The stored settings change only after the modem accepts the number.
-							modem.ServiceCentreNo = newConfig.ServiceCentreNo;
-							smsConfig = newConfig;
+							modem.ServiceCentreNo = value.ServiceCentreNo;
+							smsConfig = value;
 						}
 					}
 					catch (Exception ex)
@@ -2517,7 +2506,6 @@ namespace CyreZo
 						if (strLn != null && strLn.Length > 1)
 							result = modem.SendMessage(newMessage.PhoneNo, strLn[1], newMessage.Message);
 
-						strCmdRes = "";
 						strCmdRes = modem.Write("AT+CMGF=0", 3000);
 						if (strCmdRes.IndexOf("OK") >= 0)
 							bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "Setting sms mode in pdu mode.", "CyreZo");
