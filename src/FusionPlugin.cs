@@ -81,12 +81,12 @@ namespace CyreZo
 					// curState holds the latest raw reads: [0] is GSM registration and [2] is GPRS
 					// registration. Index [1] is never used.
 					NetworkStateType []curState = new NetworkStateType[]{NetworkStateType.notRegistered, NetworkStateType.notRegistered, NetworkStateType.notRegistered};
-					// curState1 holds the last state already reported to listeners: [0] UMTS, [1]
+					// reportedState holds the last state already reported to listeners: [0] UMTS, [1]
 					// GPRS, [2] overall GSM registration. Events fire only when a fresh read
 					// differs from this array, so a steady network raises no repeated events.
-					NetworkStateType []curState1 = new NetworkStateType[]{NetworkStateType.notRegistered, NetworkStateType.notRegistered, NetworkStateType.notRegistered};
-					// Only curState2[0] is used, to hold the UMTS read.
-					NetworkStateType []curState2 = new NetworkStateType[]{NetworkStateType.notRegistered, NetworkStateType.notRegistered, NetworkStateType.notRegistered};
+					NetworkStateType []reportedState = new NetworkStateType[]{NetworkStateType.notRegistered, NetworkStateType.notRegistered, NetworkStateType.notRegistered};
+					// Only umtsState[0] is used, to hold the UMTS read.
+					NetworkStateType []umtsState = new NetworkStateType[]{NetworkStateType.notRegistered, NetworkStateType.notRegistered, NetworkStateType.notRegistered};
 
 					while (this.continueThread == true)
 					{
@@ -118,32 +118,32 @@ namespace CyreZo
 										if (curState[0] == NetworkStateType.available)
 										{
 											// The UMTS and GPRS checks run only when GSM was last
-											// seen as not registered or denied. Once curState1[2]
+											// seen as not registered or denied. Once reportedState[2]
 											// is set to available below, later passes skip this
 											// block until registration is lost again.
-											if (curState1[2] == NetworkStateType.notRegistered ||
-												curState1[2] == NetworkStateType.denied)
+											if (reportedState[2] == NetworkStateType.notRegistered ||
+												reportedState[2] == NetworkStateType.denied)
 											{
 												bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "Checking for UMTS Network.", "CyreZo");
-												curState2[0] = getUMTSRegState();
+												umtsState[0] = getUMTSRegState();
 												providerName = getNetworkProvider();
 												bugHandler.Log(BugsHandler.LogInfoLevel.DEBUGGING, "Current Umts network name: " + providerName, "CyreZo");
 												// Recording GSM as available before the sub-checks
 												// means the switch and availability events fire once
 												// per registration, not on every poll.
-												curState1[2] = curState[0];
+												reportedState[2] = curState[0];
 
 												//handle WCDMA
-												if (curState2[0] == NetworkStateType.available)
+												if (umtsState[0] == NetworkStateType.available)
 												{
 													// UMTS is reported only on a move away from
 													// notRegistered or denied, so a network that stays
 													// up raises no repeat events.
-													if (curState1[0] == NetworkStateType.notRegistered ||
-														curState1[0] == NetworkStateType.denied)
+													if (reportedState[0] == NetworkStateType.notRegistered ||
+														reportedState[0] == NetworkStateType.denied)
 													{
 														bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "UMTS Network found.", "CyreZo");
-														curState1[0] = curState2[0];
+														reportedState[0] = umtsState[0];
 														setCurrentNetwork();
 														((Gen3Network)curNetwork).Name = providerName;
 														((Gen3Network)curNetwork).MNC = "";
@@ -163,9 +163,9 @@ namespace CyreZo
 													}
 												}
 												else
-													if (curState2[0] == NetworkStateType.denied && curState1[0] == NetworkStateType.available)
+													if (umtsState[0] == NetworkStateType.denied && reportedState[0] == NetworkStateType.available)
 												{
-													curState1[0] = curState2[0];
+													reportedState[0] = umtsState[0];
 													// The fields are cleared only when the current
 													// network object is the UMTS type. A GPRS object is
 													// left as it is.
@@ -185,16 +185,16 @@ namespace CyreZo
 													providerName = getNetworkProvider();
 													// GSM is recorded again as available here, so this
 													// fallback runs once per loss of UMTS.
-													curState1[2] = curState[0];
+													reportedState[2] = curState[0];
 
 													//handle Umts down GPRS
 													if (curState[2] == NetworkStateType.available)
 													{
-														if (curState1[1] == NetworkStateType.notRegistered ||
-															curState1[1] == NetworkStateType.denied)
+														if (reportedState[1] == NetworkStateType.notRegistered ||
+															reportedState[1] == NetworkStateType.denied)
 														{
 															bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "No UMTS network, checking for GPRS and setting credentials.", "CyreZo");
-															curState1[1] = curState[2];
+															reportedState[1] = curState[2];
 															setCurrentNetwork();
 															((Gen25Network)curNetwork).Name = providerName;
 															((Gen25Network)curNetwork).MNC = "";
@@ -207,9 +207,9 @@ namespace CyreZo
 														}
 													}
 													else
-														if (curState[2] == NetworkStateType.denied && curState1[1] ==  NetworkStateType.available)
+														if (curState[2] == NetworkStateType.denied && reportedState[1] ==  NetworkStateType.available)
 													{
-														curState1[1] = curState[2];
+														reportedState[1] = curState[2];
 														if (curNetwork.GetType() == typeof(Gen25Network))
 														{
 															((Gen25Network)curNetwork).Name = "";
@@ -221,9 +221,9 @@ namespace CyreZo
 														}
 													}
 													else if (curState[2] == NetworkStateType.denied &&
-														(curState1[1] == NetworkStateType.denied || curState1[1] == NetworkStateType.notRegistered))
+														(reportedState[1] == NetworkStateType.denied || reportedState[1] == NetworkStateType.notRegistered))
 													{
-														curState1[1] = curState[2];
+														reportedState[1] = curState[2];
 														if (curNetwork.GetType() == typeof(Gen25Network))
 														{
 															((Gen25Network)curNetwork).Name = "";
@@ -235,13 +235,13 @@ namespace CyreZo
 														}
 													}
 												}
-												else if (curState2[0] == NetworkStateType.denied)
+												else if (umtsState[0] == NetworkStateType.denied)
 												{
 													//set current to GPRS
-													if (curState1[0] == NetworkStateType.denied ||
-														curState1[0] == NetworkStateType.notRegistered)
+													if (reportedState[0] == NetworkStateType.denied ||
+														reportedState[0] == NetworkStateType.notRegistered)
 													{
-														curState1[0] = curState2[0];
+														reportedState[0] = umtsState[0];
 														if (curNetwork.GetType() == typeof(Gen3Network))
 														{
 															((Gen3Network)curNetwork).Name = "";
@@ -256,16 +256,16 @@ namespace CyreZo
 														// entered here when UMTS was never available.
 														curState[2] = getGPRSRegState();
 														providerName = getNetworkProvider();
-														curState1[2] = curState[0];
+														reportedState[2] = curState[0];
 
 														//handle Umts down GPRS
 														if (curState[2] == NetworkStateType.available)
 														{
-															if (curState1[1] == NetworkStateType.notRegistered ||
-																curState1[1] == NetworkStateType.denied)
+															if (reportedState[1] == NetworkStateType.notRegistered ||
+																reportedState[1] == NetworkStateType.denied)
 															{
 																bugHandler.Log(BugsHandler.LogInfoLevel.ERROR, "No UMTS network, checking for GPRS and setting credentials.", "CyreZo");
-																curState1[1] = curState[2];
+																reportedState[1] = curState[2];
 																setCurrentNetwork();
 																((Gen25Network)curNetwork).Name = providerName;
 																((Gen25Network)curNetwork).MNC = "";
@@ -278,9 +278,9 @@ namespace CyreZo
 															}
 														}
 														else
-															if (curState[2] == NetworkStateType.denied && curState1[1] ==  NetworkStateType.available)
+															if (curState[2] == NetworkStateType.denied && reportedState[1] ==  NetworkStateType.available)
 														{
-															curState1[1] = curState[2];
+															reportedState[1] = curState[2];
 															if (curNetwork.GetType() == typeof(Gen25Network))
 															{
 																((Gen25Network)curNetwork).Name = "";
@@ -292,9 +292,9 @@ namespace CyreZo
 															}
 														}
 														else if (curState[2] == NetworkStateType.denied &&
-															(curState1[1] == NetworkStateType.denied || curState1[1] == NetworkStateType.notRegistered))
+															(reportedState[1] == NetworkStateType.denied || reportedState[1] == NetworkStateType.notRegistered))
 														{
-															curState1[1] = curState[2];
+															reportedState[1] = curState[2];
 
 															if (curNetwork.GetType() == typeof(Gen25Network))
 															{
@@ -312,15 +312,15 @@ namespace CyreZo
 											}
 										}
 										else
-											if (curState[0] == NetworkStateType.denied && curState1[2] == NetworkStateType.available)
+											if (curState[0] == NetworkStateType.denied && reportedState[2] == NetworkStateType.available)
 										{
-											curState1[2] = curState[0];
+											reportedState[2] = curState[0];
 
 											// Marking UMTS and GPRS as denied makes the next
 											// successful registration re-run the full check and
 											// fire the switched event again.
-											curState1[0] = NetworkStateType.denied;
-											curState1[1] = NetworkStateType.denied;
+											reportedState[0] = NetworkStateType.denied;
+											reportedState[1] = NetworkStateType.denied;
 
 											// Only the fields of whichever network type is current
 											// are cleared, and only one unavailable event is
@@ -346,10 +346,10 @@ namespace CyreZo
 										}
 									}
 								//CHeck for Signal.
-								bugHandler.Log(BugsHandler.LogInfoLevel.DEBUGGING, "Check for Signal when Network state is :" + curState1[2].ToString(), "CyreZo");
+								bugHandler.Log(BugsHandler.LogInfoLevel.DEBUGGING, "Check for Signal when Network state is :" + reportedState[2].ToString(), "CyreZo");
 								// Signal is read only while GSM is reported as registered. When
 								// unregistered, the last reported value is kept.
-								if (curState1[2] == NetworkStateType.available)
+								if (reportedState[2] == NetworkStateType.available)
 								{
 									if (this.continueThread == false)
 									{
@@ -394,7 +394,7 @@ namespace CyreZo
 								Thread.Sleep(500);
 								// Messages are polled on every fourth pass, only while registered
 								// and while no user operation holds the modem.
-								if (i%4 == 0 && curState1[2] == NetworkStateType.available && isCriticalActRunning == false)
+								if (i%4 == 0 && reportedState[2] == NetworkStateType.available && isCriticalActRunning == false)
 								{
 									// Cleared so that an earlier batch is never raised again.
 									messages = null;
@@ -436,9 +436,9 @@ namespace CyreZo
 						}
 						else if (isReady == true && enabled == false)
 						{
-							if (curState1[2] == NetworkStateType.available) curState1[2] = NetworkStateType.denied;
-							if (curState1[0] == NetworkStateType.available) curState1[0] = NetworkStateType.denied;
-							if (curState1[1] == NetworkStateType.available) curState1[1] = NetworkStateType.denied;
+							if (reportedState[2] == NetworkStateType.available) reportedState[2] = NetworkStateType.denied;
+							if (reportedState[0] == NetworkStateType.available) reportedState[0] = NetworkStateType.denied;
+							if (reportedState[1] == NetworkStateType.available) reportedState[1] = NetworkStateType.denied;
 							if (curSS != SignalStrengthType.lessThanMinus113dBm)
 							{
 								curSS = SignalStrengthType.lessThanMinus113dBm;
