@@ -1066,7 +1066,7 @@ namespace CyreZo
 			return ss;
 		}
 		/// <summary>
-		/// Sets the PD p context.
+		/// Sets the PDP context.
 		/// </summary>
 		/// <param name="apn">Apn.</param>
 		/// <param name="dataCompression">If set to <c>true</c> data compression.</param>
@@ -2294,7 +2294,7 @@ namespace CyreZo
 		#region ISMS Members
 
 		/// <summary>
-		/// Deletes the SM.
+		/// Deletes the SMS.
 		/// </summary>
 		/// <param name="index">Index.</param>
 		public bool DeleteSMS(int index)
@@ -2455,7 +2455,7 @@ namespace CyreZo
 		}
 
 		/// <summary>
-		/// Sends the SM.
+		/// Sends the SMS.
 		/// </summary>
 		/// <param name="newMessage">NewMessage.</param>
 		public int SendSMS(SMSInfo newMessage)
@@ -2539,7 +2539,7 @@ namespace CyreZo
 		}
 
 		/// <summary>
-		/// Sends the SM.
+		/// Sends the SMS.
 		/// </summary>
 		/// <param name="newSMS">NewSMS.</param>
 		public int SendSMS(string newSMS)
